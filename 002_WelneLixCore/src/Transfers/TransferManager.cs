@@ -9,4 +9,4 @@ public sealed record ExistingFileInfo(long Size, DateTime? ModifiedUtc);
 /// <summary>
 /// A resolved overwrite decision.
 /// </summary>
-public sealed record OverwriteAnswer(OverwriteAction Action, bool ApplyToAll, string? NewName = null);
+public sealed record OverwriteAnswer(OverwriteAction Action, bool ApplyToAll = false, string? NewName = null);
