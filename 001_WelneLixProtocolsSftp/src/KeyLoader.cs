@@ -56,13 +56,14 @@ public static class KeyLoader
         => cert == null ? new PrivateKeyFile(path, passphrase) : new PrivateKeyFile(path, passphrase, cert);
 
     /// <summary>
-    /// Matching is loose: any CryptographicException, or a message mentioning a passphrase or a
-    /// MAC, counts as a wrong passphrase and leads to a re-prompt.
+    /// Matching is loose: any CryptographicException, or a message mentioning a passphrase, a
+    /// MAC or the OpenSSH format's check bytes, counts as a wrong passphrase and leads to a re-prompt.
     /// </summary>
     private static bool IsBadPassphrase(Exception ex)
         => ex is SshPassPhraseNullOrEmptyException
            || ex.Message.Contains("passphrase", StringComparison.OrdinalIgnoreCase)
            || ex.Message.Contains("MAC", StringComparison.Ordinal)
+           || ex.Message.Contains("check bytes", StringComparison.Ordinal)
            || ex is System.Security.Cryptography.CryptographicException;
 
     /// <summary>Standard places to look when the user hasn't named a key.</summary>

@@ -66,42 +66,41 @@ public sealed class SftpProvider : IProtocolProvider
     public string Id => "sftp";
     public string DisplayName => "SFTP (SSH File Transfer)";
     public int DefaultPort => 22;
-    public IReadOnlyList<string> Schemes { get; } = ["sftp://", "ssh://"];
-    public IReadOnlyList<AuthMethod> SupportedAuth { get; } = [AuthMethod.Password, AuthMethod.PublicKey, AuthMethod.KeyboardInteractive];
+    public IReadOnlyList<string> Schemes { get; } = ["sftp", "ssh"];
+    public IReadOnlyList<AuthMethod> SupportedAuth { get; } = [AuthMethod.Password, AuthMethod.AskPassword, AuthMethod.KeyFile, AuthMethod.KeyFileAndPassword, AuthMethod.Agent];
 
     public IReadOnlyList<ProviderSetting> Settings { get; } =
     [
-        new("KnownHostsFile", "Known hosts file", "settings_ethernet", ProviderSettingType.FilePath,
+        new("KnownHostsFile", "Known hosts file", "",
             "Trusted host keys, in OpenSSH known_hosts format ([host]:port supported). " +
             "Empty = %LOCALAPPDATA%\\WelneLix\\ssh\\known_hosts. First contact appends the key " +
             "to this file (TOFU); a changed key is refused until you remove the old line. Point this " +
             "anywhere - e.g. a per-server list on a USB stick - and it serves whoever has the stick."),
-        new("RevokedFile", "Revoked keys file", "block", ProviderSetting.FileBrowsable | ProviderSetting.FileMustExist,
+        new("RevokedFile", "Revoked keys file", "",
             "OpenSSH revoked_keys file: matching keys (including whole @revoked CA blocks) are refused outright."),
-        new("CAFile", "Certificate authorities file", "verified_user",
-            ProviderSetting.FileBrowsable | ProviderSetting.FileAcceptsEmpty | ProviderSetting.FilePickFolder,
+        new("CAFile", "Certificate authorities file", "",
             "'cert-authority ' host patterns + CA public keys: any host presenting a certificate " +
-            "signed by a listed CA is trusted without its own entry.",
-            Default: ""),
-        new("TryKeyboardInteractive", "Try keyboard-interactive auth", "keyboard", ProviderSettingType.Bool,
+            "signed by a listed CA is trusted without its own entry."),
+        new("TryKeyboardInteractive", "Try keyboard-interactive auth", "true",
             "Answer password prompts from servers (e.g. OpenSSH with PasswordAuthentication " +
-            "disabled) that refuse plain password auth.", false, "true"),
-        new("TryPublicKey", "Try key / agent authentication", "key", ProviderSettingType.Bool,
+            "disabled) that refuse plain password auth.", ["true", "false"]),
+        new("TryPublicKey", "Try key / agent authentication", "true",
             "Publickey auth: tries agent identities first, then the selected key file, then " +
             "~/.ssh/id_ed25519, id_ecdsa, id_rsa - so a running ssh-agent or Pageant works with " +
-            "no key configured.", false, "true"),
-        new("ServerAlive", "Keep-alive interval (seconds)", "timer", ProviderSettingType.Int,
+            "no key configured.", ["true", "false"]),
+        new("ServerAlive", "Keep-alive interval (seconds)", "30",
             "Sends a global keep-alive request to the server this often while the session is " +
             "otherwise idle; replies don't count as transfer traffic in the log. Prevents idle " +
-            "timeouts on the other end of the connection. 0 = off.", 30, "0", "600"),
-        new("KeyPath", "Private key file", "key", ProviderSetting.FileBrowsable | ProviderSetting.FileMustExist,
+            "timeouts on the other end of the connection. 0 = off."),
+        new("KeyPath", "Private key file", "",
             "OpenSSH key (RSA, ECDSA or Ed25519) used when the connection uses public key authentication; " +
             "only asked for when this key is actually needed - an agent key is tried first. An OpenSSH cert (-cert.pub) is attached automatically if present."),
-        new("KeyPassphrase", "Key passphrase", "password", ProviderSetting.Secret,
+        new("KeyPassphrase", "Key passphrase", "",
             "Asked on demand only if the selected key is encrypted and no passphrase is set (never asked for an agent key)."),
-        new("UsePagentIfPossible", "Use ssh-agent if possible", "accessibility", ProviderSettingType.Bool,
-            "Use Pageant or an OpenSSH agent if either is running.", true),
-        new("UseAgentForwarding", "Use agent forwarding", "shortcut", ProviderSettingType.Bool, defaultValue: false),
+        new("UsePagentIfPossible", "Use ssh-agent if possible", "true",
+            "Use Pageant or an OpenSSH agent if either is running.", ["true", "false"]),
+        new("UseAgentForwarding", "Use agent forwarding", "false", Choices: ["true", "false"]),
+        new("bufferKiB", "Buffer size (KiB)", "64", "Read and write buffer of the SFTP channel, 8 to 1024 KiB."),
     ];
 
     /// <summary>

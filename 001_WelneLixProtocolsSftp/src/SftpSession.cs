@@ -14,7 +14,7 @@ public sealed class SftpSession : IRemoteSession
     { _provider = provider; _req = request; _cb = callbacks; }
     public string ProtocolId => "sftp";
     public bool IsConnected => _client?.IsConnected ?? false;
-    public ProtocolCapabilities Capabilities => ProtocolCapabilities.SupportsResume | ProtocolCapabilities.SupportsSetModified | ProtocolCapabilities.SupportsChmod | ProtocolCapabilities.SupportsSymlinks | ProtocolCapabilities.SupportsKeepAlive | ProtocolCapabilities.SupportsCrossSiteCopy;
+    public ProtocolCapabilities Capabilities => ProtocolCapabilities.ResumeDownload | ProtocolCapabilities.ResumeUpload | ProtocolCapabilities.SetModifiedTime | ProtocolCapabilities.Permissions | ProtocolCapabilities.Symlinks | ProtocolCapabilities.Rename;
     /// <summary>
     /// Every operation goes through this, so calls after a disconnect throw at once.
     /// </summary>
@@ -60,16 +60,16 @@ public sealed class SftpSession : IRemoteSession
         // The "SHA256:" prefix has to match the form in which fingerprints are stored, or every
         // check reports a change.
         var info = new HostKeyInfo(host, port, e.HostKeyName, "SHA256:" + e.FingerPrintSHA256, e.FingerPrintMD5, e.KeyLength);
-        var check = _req.KnownHosts.Check("ssh", host, port, info.KeyType, info.Fingerprint);
+        var check = _req.KnownHosts.Check("ssh", host, port, info.KeyType, info.FingerprintSha256);
         // A stored match trusts silently. A mismatch also fetches the stored entry so the user
-        // sees both fingerprints. Only TrustAlways is persisted, so any other accepting decision
+        // sees both fingerprints. Only AcceptAndSave is persisted, so any other accepting decision
         // trusts this connection alone.
-        if (check == HostKeyStatus.Unchanged) { _cb.Log(LogLevel.Debug, $"Host key {info.KeyType} {info.Fingerprint} matches the stored key."); return true; }
-        var stored = check == HostKeyStatus.Mismatch ? _req.KnownHosts.Find("ssh", host, port) : null;
-        if (check == HostKeyStatus.Mismatch) _cb.Log(LogLevel.Warning, $"HOST KEY CHANGED for {host}:{port}! Stored {stored?.Fingerprint}, server sent {info.Fingerprint}.");
+        if (check == HostKeyStatus.Match) { _cb.Log(LogLevel.Debug, $"Host key {info.KeyType} {info.FingerprintSha256} matches the stored key."); return true; }
+        var stored = check == HostKeyStatus.Changed ? _req.KnownHosts.Find("ssh", host, port) : null;
+        if (check == HostKeyStatus.Changed) _cb.Log(LogLevel.Warning, $"HOST KEY CHANGED for {host}:{port}! Stored {stored?.Fingerprint}, server sent {info.FingerprintSha256}.");
         var decision = _cb.VerifyHostKey(info, stored);
-        if (decision == TrustDecision.TrustAlways)
-            _req.KnownHosts.Trust(new KnownHostEntry { Kind = "ssh", Host = host, Port = port, KeyType = info.KeyType, Fingerprint = info.Fingerprint });
+        if (decision == TrustDecision.AcceptAndSave)
+            _req.KnownHosts.Trust(new KnownHostEntry { Kind = "ssh", Host = host, Port = port, KeyType = info.KeyType, Fingerprint = info.FingerprintSha256 });
         if (decision == TrustDecision.Reject) _cb.Log(LogLevel.Error, "Host key rejected by the user.");
         return decision != TrustDecision.Reject;
     }
@@ -82,10 +82,10 @@ public sealed class SftpSession : IRemoteSession
         switch (site.Auth)
         {
             case AuthMethod.Password:
-            case AuthMethod.KeyboardInteractive: AddPassword(); break;
+            case AuthMethod.AskPassword: AddPassword(); break;
             case AuthMethod.KeyFile: AddKey(); break;
             // The key is added first, so it is offered before the password.
-            case AuthMethod.Automatic: AddKey(); AddPassword(); break;
+            case AuthMethod.KeyFileAndPassword: AddKey(); AddPassword(); break;
             case AuthMethod.Agent: {
                 // The agent is kept in a field so DisposeAsync can release it.
                 _agent = AgentClient.TryOpen(out var why) ?? throw new SshAuthenticationException("No SSH agent found: " + why);
@@ -95,14 +95,14 @@ public sealed class SftpSession : IRemoteSession
                 // All agent keys go into one method, and the server may accept any of them.
                 list.Add(new PrivateKeyAuthenticationMethod(user, ids.Select(i => (IPrivateKeySource)new AgentKeySource(_agent, i)).ToArray()));
                 break; }
-            case AuthMethod.None:
+            case AuthMethod.Anonymous:
                 list.Add(new NoneAuthenticationMethod(user)); break;
         }
         return list;
 
         void AddPassword()
         {
-            if (site.Auth == AuthMethod.KeyboardInteractive || (password == null && (site.Auth == AuthMethod.Password || site.Auth == AuthMethod.Automatic)))
+            if (site.Auth == AuthMethod.AskPassword || (password == null && (site.Auth == AuthMethod.Password || site.Auth == AuthMethod.KeyFileAndPassword)))
                 password = _cb.PromptSecret("Password for " + user + "@" + site.Host, "Password:");
             if (password != null)
             {

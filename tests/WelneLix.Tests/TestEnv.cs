@@ -64,7 +64,7 @@ public static class TestEnv
 public sealed class TestCallbacks : ISessionCallbacks
 {
     public TrustDecision Decision { get; set; } = TrustDecision.AcceptAndSave;
-    public Queue<string?> Secrets { get; } = new();
+    public List<string?> Secrets { get; } = new();
     public List<string> Prompts { get; } = new();
     public List<(HostKeyInfo Key, KnownHostEntry? Known)> HostKeys { get; } = new();
     public List<(CertificateInfo Cert, KnownHostEntry? Known)> Certificates { get; } = new();
@@ -87,7 +87,10 @@ public sealed class TestCallbacks : ISessionCallbacks
         lock (Prompts)
         {
             Prompts.Add(title + " " + prompt);
-            return Secrets.Count > 0 ? Secrets.Dequeue() : null;
+            if (Secrets.Count == 0) return null;
+            var next = Secrets[0];
+            Secrets.RemoveAt(0);
+            return next;
         }
     }
 
