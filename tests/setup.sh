@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs what the tests need with apt-get (run as root, as CI does). Safe to run again.
 set -euo pipefail
-packages=(openssh-server openssh-client)
+packages=(openssh-server openssh-client python3-pyftpdlib python3-openssl openssl)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 if [ ${#missing[@]} -gt 0 ]; then

@@ -19,6 +19,16 @@ public static class TestEnv
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
     }
 
+    /// <summary>The checkout's root folder, found from the test binaries upwards.</summary>
+    public static readonly string RepoRoot = FindRoot();
+
+    private static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "WelneLix.slnx"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+
     public static string TempDir(string name = "t")
     {
         var dir = Path.Combine(DataHome, name + "-" + Guid.NewGuid().ToString("N")[..8]);
