@@ -59,10 +59,10 @@ internal sealed class CliApp
         if (opt.Key != null)
         {
             profile.KeyFile = opt.Key;
-            profile.Auth = AuthMethod.Key;
+            profile.Auth = AuthMethod.KeyFile;
         }
         if (opt.Agent) profile.Auth = AuthMethod.Agent;
-        if (opt.AskPassword) profile.Auth = AuthMethod.Interactive;
+        if (opt.AskPassword) profile.Auth = AuthMethod.AskPassword;
 
         // A password saved with the site or in the URL takes precedence over the environment
         // variable named by the options.
@@ -95,7 +95,7 @@ internal sealed class CliApp
         var (provider, req, _) = Resolve(url);
         // Only sftp gets the probe-only method; other protocols authenticate normally while
         // probing.
-        if (provider.Id == "sftp") req.Site.Auth = AuthMethod.ProbeOnly;
+        if (provider.Id == "sftp") req.Site.Auth = AuthMethod.Anonymous;
         var cb = new CliCallbacks(opt, true);
         var s = provider.CreateSession(req, cb);
         try
@@ -175,7 +175,7 @@ internal sealed class CliApp
 
         var snap = q.Items;
         var failed = snap.Count(i => i.Status == TransferStatus.Failed);
-        Console.WriteLine($"{snap.Count(i => i.Status == TransferStatus.Done)} done, {snap.Count(i => i.Status == TransferStatus.Skipped)} skipped, {failed} failed.");
+        Console.WriteLine($"{snap.Count(i => i.Status == TransferStatus.Completed)} done, {snap.Count(i => i.Status == TransferStatus.Skipped)} skipped, {failed} failed.");
         // Only failures affect the exit code; skipped items count as success.
         return failed == 0 ? 0 : 1;
     }
@@ -201,7 +201,7 @@ internal sealed class CliApp
                     new()
                     {
                         Direction = TransferDirection.Download, Target = t, LocalPath = Path.GetFullPath(local), RemotePath = path, IsDirectory = isDir,
-                        Overwrite = OverwriteAction.Overwrite,
+                        Overwrite = OverwriteAction.Resume,
                     },
                 ],
                 ct);
@@ -242,8 +242,8 @@ internal sealed class CliApp
         {
             Direction = direction switch
             {
-                "up" => SyncDirection.LocalToRemote,
-                "down" => SyncDirection.RemoteToLocal,
+                "up" => SyncDirection.Upload,
+                "down" => SyncDirection.Download,
                 "both" => SyncDirection.Both,
                 _ => throw new ArgumentException("sync needs up, down or both"),
             },
@@ -340,7 +340,7 @@ internal sealed class CliApp
         // verify: size and timestamp round trip
         var remoteStat = await fresh.StatAsync(remoteFile, ct);
         ok("uploaded size", remoteStat?.Size == payload.Length, $"{remoteStat?.Size} vs {payload.Length}");
-        if (fresh.Capabilities.HasFlag(ProtocolCapabilities.PreservesTimestamps))
+        if (fresh.Capabilities.HasFlag(ProtocolCapabilities.SetModifiedTime))
             ok("timestamp preserved", remoteStat?.ModifiedUtc is { } dt && Math.Abs((dt - new DateTime(2024, 1, 2, 3, 4, 6, DateTimeKind.Utc)).TotalSeconds) <= 2, remoteStat?.ModifiedUtc?.ToString("u"));
 
         // download again in the middle - resume must not corrupt
@@ -369,12 +369,12 @@ internal sealed class CliApp
             ct);
         // Without timestamp support only sizes are compared. The 3 entries expected below are
         // a.txt, sub and sub/b.txt.
-        var compare = await FolderComparer.CompareAsync(Path.Combine(work, "tree"), fresh, treeRemote, new SyncOptions { CompareSizeOnly = !fresh.Capabilities.HasFlag(ProtocolCapabilities.PreservesTimestamps) }, ct: ct);
+        var compare = await FolderComparer.CompareAsync(Path.Combine(work, "tree"), fresh, treeRemote, new SyncOptions { CompareSizeOnly = !fresh.Capabilities.HasFlag(ProtocolCapabilities.SetModifiedTime) }, ct: ct);
         ok("folder upload + compare", treeResult == 0 && compare.Count == 3 && compare.All(d => d.Kind == DiffKind.Same),
             string.Join(", ", compare.Select(d => $"{d.RelativePath}={d.Kind}")));
 
         // metadata and housekeeping
-        if (fresh.Capabilities.HasFlag(ProtocolCapabilities.ChangesPermissions))
+        if (fresh.Capabilities.HasFlag(ProtocolCapabilities.Permissions))
             try
             {
                 // Octal 640 is 416 decimal, the same value as the binary literal below

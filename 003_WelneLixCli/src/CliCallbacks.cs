@@ -14,7 +14,7 @@ internal sealed class CliCallbacks : ISessionCallbacks
 {
     private readonly Options _opts;
     private readonly bool _probeOnly;
-    public CliCallbacks(Options opts, bool probeOnly) { _opts = opts; _probeOnly = probeOnly; }
+    public CliCallbacks(Options opts, bool probeOnly = false) { _opts = opts; _probeOnly = probeOnly; }
     public HostKeyInfo? SeenKey { get; private set; }
     public CertificateInfo? SeenCert { get; private set; }
 
@@ -25,13 +25,13 @@ internal sealed class CliCallbacks : ISessionCallbacks
         if (_probeOnly) return TrustDecision.Reject;
         // --fingerprint lets scripts pin a single key without any user interaction.
         if (_opts.Fingerprint != null)
-            return string.Equals(_opts.Fingerprint, key.FingerprintSha256, StringComparison.Ordinal) ? TrustDecision.Trust : Deny($"fingerprint {key.FingerprintSha256} does not match --fingerprint");
+            return string.Equals(_opts.Fingerprint, key.FingerprintSha256, StringComparison.Ordinal) ? TrustDecision.AcceptOnce : Deny($"fingerprint {key.FingerprintSha256} does not match --fingerprint");
         // Any stored entry reaching this point is refused, even with --accept-new.
         if (known != null) return Deny($"HOST KEY CHANGED for {key.Host}:{key.Port}: stored {known.Fingerprint}, got {key.FingerprintSha256}. Remove the old entry in the app (Tools > Known hosts) if this is expected.");
         if (_opts.AcceptNew)
         {
             Console.Error.WriteLine($"Trusting new host key {key.KeyType} {key.FingerprintSha256}");
-            return TrustDecision.TrustAndRemember;
+            return TrustDecision.AcceptAndSave;
         }
         return Deny($"Unknown host key {key.KeyType} {key.FingerprintSha256}. Re-run with --accept-new or --fingerprint.");
     }
@@ -42,12 +42,12 @@ internal sealed class CliCallbacks : ISessionCallbacks
         if (_probeOnly) return TrustDecision.Reject;
         if (_opts.Fingerprint != null)
             return string.Equals(_opts.Fingerprint, cert.Sha256, StringComparison.OrdinalIgnoreCase)
-                ? TrustDecision.Trust : Deny("certificate does not match --fingerprint");
+                ? TrustDecision.AcceptOnce : Deny("certificate does not match --fingerprint");
         // Accepting silently would log people in to anything; require explicit consent.
         if (_opts.AcceptNew)
         {
             Console.Error.WriteLine($"Trusting certificate {cert.Subject} SHA256 {cert.Sha256} ({cert.PolicyErrors})");
-            return TrustDecision.TrustAndRemember;
+            return TrustDecision.AcceptAndSave;
         }
         return Deny($"Untrusted certificate {cert.Subject} ({cert.PolicyErrors}) SHA256 {cert.Sha256}. Re-run with --accept-new or --fingerprint.");
     }

@@ -2,6 +2,7 @@ using System.Text;
 using WelneLix.Core.Logging;
 using WelneLix.Core.Plugins;
 using WelneLix.Core.Protocols;
+using WelneLix.Core.Protocols.File;
 using WelneLix.Core.Security;
 using WelneLix.Core.Transfers;
 using WelneLix.Protocols.Ftp;
@@ -75,7 +76,7 @@ Options:
             Delete = Take(args, "--delete"),
             DryRun = Take(args, "--dry-run"),
         };
-        Log.FileLevel = LogLevel.Important;
+        Log.FileLevel = LogLevel.Info;
 
         // Built-in providers plus plugins.
         var registry = new ProtocolRegistry();
@@ -142,8 +143,8 @@ Options:
 
     internal static void Write(LogLevel level, string msg)
     {
-        // Messages below Important are shown only with -v.
-        if (level < LogLevel.Important && !_verbose) return;
+        // Messages below Info are shown only with -v.
+        if (level < LogLevel.Info && !_verbose) return;
         // Raw protocol commands and responses need -v whatever their place in the level order.
         if (level is LogLevel.Command or LogLevel.Response && !_verbose) return;
         var color = level switch { LogLevel.Warning => ConsoleColor.Yellow, LogLevel.Error => ConsoleColor.Red, _ => ConsoleColor.DarkGray };
