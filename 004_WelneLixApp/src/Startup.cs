@@ -9,6 +9,7 @@ using WelneLix.Core;
 using WelneLix.Core.Editing;
 using WelneLix.Core.Logging;
 using WelneLix.Core.Protocols;
+using WelneLix.Core.Protocols.File;
 using WelneLix.Core.Plugins;
 using WelneLix.Core.Security;
 using WelneLix.Core.Sites;

@@ -90,8 +90,8 @@ public class SitesAndSyncTests
         var s = new LocalFileProvider().CreateSession(Request(new() { Protocol = "file", Host = remote }), new TestCallbacks());
         await s.ConnectAsync(default);
         var options = new SyncOptions { Exclude = ["*.TMP"] };
-        var scanned = new List<string>();
-        var diff = await FolderComparer.CompareAsync(local, s, "/", options, new SyncProgress(scanned));
+        var scanned = new Recorder<string>();
+        var diff = await FolderComparer.CompareAsync(local, s, "/", options, scanned);
         var kinds = diff.ToDictionary(e => e.RelativePath, e => e.Kind);
         Assert.Equal(new Dictionary<string, DiffKind>
         {
@@ -99,7 +99,7 @@ public class SitesAndSyncTests
             ["remotenewer.txt"] = DiffKind.RemoteNewer, ["same.txt"] = DiffKind.Same, ["size.txt"] = DiffKind.SizeDiffers,
             ["sub"] = DiffKind.Same, ["sub/deep.txt"] = DiffKind.LocalOnly, ["theirs"] = DiffKind.RemoteOnly,
         }, kinds);
-        Assert.Equal(["/", "/sub"], scanned);
+        Assert.Equal(["/", "/sub"], scanned.Values);
         Assert.Equal((1L, (long?)null), (diff.Single(e => e.RelativePath == "mine.txt").LocalSize!.Value, diff.Single(e => e.RelativePath == "mine.txt").RemoteSize));
         Assert.Equal(DiffKind.Same, (await FolderComparer.CompareAsync(local, s, "/", new SyncOptions { CompareSizeOnly = true }))
             .Single(e => e.RelativePath == "localnewer.txt").Kind);
@@ -113,11 +113,6 @@ public class SitesAndSyncTests
     }
 
     private static string RemotePathName(TransferItem i) => i.RemotePath.TrimStart('/');
-
-    private sealed class SyncProgress(List<string> seen) : IProgress<string>
-    {
-        public void Report(string value) => seen.Add(value);
-    }
 
     /// <summary>Stands in for DPAPI, which Linux has not: the text reversed.</summary>
     private sealed class ReversedProtector : ISecretProtector

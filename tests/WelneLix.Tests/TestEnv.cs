@@ -109,3 +109,13 @@ public sealed class TestCallbacks : ISessionCallbacks
         lock (Lines) Lines.Add((level, message));
     }
 }
+
+/// <summary>Keeps what is reported, on the reporting thread (Progress&lt;T&gt; would post it later).</summary>
+public sealed class Recorder<T> : IProgress<T>
+{
+    public List<T> Values { get; } = new();
+    public void Report(T value)
+    {
+        lock (Values) Values.Add(value);
+    }
+}

@@ -133,6 +133,21 @@ public sealed partial class ConnectionTabViewModel : ObservableObject, IAsyncDis
     private IRemoteSession? _session;
 
     /// <summary>
+    /// Runs one operation on the browsing session, one at a time, with the tab's cancellation.
+    /// Throws when the tab is not connected.
+    /// </summary>
+    public async Task<T> UseSessionAsync<T>(Func<IRemoteSession, CancellationToken, Task<T>> op)
+    {
+        await _sessionGate.WaitAsync();
+        try
+        {
+            var s = _session ?? throw new InvalidOperationException("Not connected.");
+            return await op(s, _cts.Token);
+        }
+        finally { _sessionGate.Release(); }
+    }
+
+    /// <summary>
     /// Adapts a void operation to the generic overload. The true result is a placeholder and is
     /// ignored.
     /// </summary>
@@ -345,7 +360,7 @@ public sealed partial class ConnectionTabViewModel : ObservableObject, IAsyncDis
                 Target = Target,
                 LocalPath = es.LocalPath,
                 RemotePath = es.RemotePath,
-                Overwrite = OverwriteAction.OverwriteIfDifferent,
+                Overwrite = OverwriteAction.OverwriteIfDifferentSize,
                 Size = new FileInfo(es.LocalPath).Length,
             });
         });

@@ -33,7 +33,7 @@ public sealed partial class QueueViewModel : ObservableObject
         // its old view until RefreshViews runs.
         Active = Filtered(i => !i.IsFinished);
         Failed = Filtered(i => i.Status is TransferStatus.Failed or TransferStatus.Cancelled);
-        Done = Filtered(i => i.Status is TransferStatus.Done or TransferStatus.Skipped);
+        Done = Filtered(i => i.Status is TransferStatus.Completed or TransferStatus.Skipped);
         var d = Application.Current.Dispatcher;
         // Queue events come from worker threads, and the bound collection must change on the UI
         // thread; BeginInvoke does this without making the queue wait.

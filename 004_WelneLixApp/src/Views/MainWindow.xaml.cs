@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         // Only items actively transferring count. Queued or waiting items never trigger the
         // prompt.
         int running = AppServices.Queue.Items
-            .Count(i => i.Status == Core.Transfers.TransferStatus.Transferring);
+            .Count(i => i.Status == Core.Transfers.TransferStatus.Running);
         // Any answer other than Yes, including closing the message box, keeps the window open.
         if (running > 0 && MessageBox.Show(this,
                 $"{running} transfer(s) are running. Quit anyway? Unfinished transfers are offered again next time.",

@@ -37,7 +37,7 @@ public static class OverwriteDialog
             DialogKit.Btn("Overwrite", () => Pick(OverwriteAction.Overwrite), isDefault: true),
             DialogKit.Btn("If newer", () => Pick(OverwriteAction.OverwriteIfNewer)),
             DialogKit.Btn("Resume", () => Pick(OverwriteAction.Resume)),
-            DialogKit.Btn("Rename", () => Pick(OverwriteAction.RenameRemote)),
+            DialogKit.Btn("Rename", () => Pick(OverwriteAction.Rename)),
             DialogKit.Btn("Skip", () => Pick(OverwriteAction.Skip), isCancel: true)));
         w.Content = p;
 

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 using WelneLix.App.ViewModels;
 
 namespace WelneLix.App.Views;
@@ -177,6 +178,14 @@ public partial class PaneView : UserControl
                   (ViewModel.IsRemote ? e.Data.GetDataPresent(DataFormats.FileDrop) : e.Data.GetDataPresent(RemoteDragFormat));
         e.Effects = ok ? DragDropEffects.Copy : DragDropEffects.None;
         e.Handled = true;
+    }
+
+    /// <summary>The nearest ancestor of type T, or null. Text runs are not visuals, so they go up the logical tree.</summary>
+    private static T? FindParent<T>(DependencyObject? d) where T : DependencyObject
+    {
+        while (d is not null and not T)
+            d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+        return d as T;
     }
 
     private void Grid_Drop(object sender, DragEventArgs e)

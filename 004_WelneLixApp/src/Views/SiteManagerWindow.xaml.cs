@@ -18,8 +18,8 @@ public partial class SiteManagerWindow : Window
     {
         (AuthMethod.Password, "Normal (user + saved password)"),
         (AuthMethod.AskPassword, "Ask for password"),
-        (AuthMethod.PublicKey, "Key file (.ppk / OpenSSH)"),
-        (AuthMethod.KeyboardInteractive, "Key file + password"),
+        (AuthMethod.KeyFile, "Key file (.ppk / OpenSSH)"),
+        (AuthMethod.KeyFileAndPassword, "Key file + password"),
         (AuthMethod.Agent, "SSH agent (Pageant / OpenSSH agent)"),
         (AuthMethod.Anonymous, "Anonymous"),
     };
@@ -168,8 +168,8 @@ public partial class SiteManagerWindow : Window
     private void UpdateAuthUi()
     {
         var auth = SelectedAuth;
-        var pass = auth is AuthMethod.Password or AuthMethod.KeyboardInteractive;
-        var key = auth is AuthMethod.PublicKey or AuthMethod.KeyboardInteractive;
+        var pass = auth is AuthMethod.Password or AuthMethod.KeyFileAndPassword;
+        var key = auth is AuthMethod.KeyFile or AuthMethod.KeyFileAndPassword;
         PasswordLabel.Visibility = PasswordRow.Visibility = pass ? Visibility.Visible : Visibility.Collapsed;
         KeyLabel.Visibility = KeyRow.Visibility = PassphraseLabel.Visibility = PassphraseBox.Visibility =
             key ? Visibility.Visible : Visibility.Collapsed;
@@ -230,7 +230,7 @@ public partial class SiteManagerWindow : Window
         // even if one was typed.
         if (ClearPassword.IsChecked == true) s.ProtectedPassword = null;
         if (PasswordBox.Password.Length > 0) AppServices.Sites.SetPassword(s, PasswordBox.Password);
-        if (s.Auth is not (AuthMethod.Password or AuthMethod.KeyboardInteractive)) s.ProtectedPassword = null;  // e.g. switched to key auth
+        if (s.Auth is not (AuthMethod.Password or AuthMethod.KeyFileAndPassword)) s.ProtectedPassword = null;  // e.g. switched to key auth
         s.KeyFile = string.IsNullOrWhiteSpace(KeyBox.Text) ? null : KeyBox.Text.Trim();
         if (PassphraseBox.Password.Length > 0) AppServices.Sites.SetKeyPassphrase(s, PassphraseBox.Password);
         if (FtpModeBox.SelectedItem is FtpDataMode m) s.FtpDataMode = m;

@@ -109,7 +109,7 @@ namespace WelneLix.App.Views
 
 		private SyncOptions Options() => new()
 		{
-			Direction = _direction.SelectedIndex switch { 1 => SyncDirection.Download, 2 => SyncDirection.BothWays, _ => SyncDirection.Upload },
+			Direction = _direction.SelectedIndex switch { 1 => SyncDirection.Download, 2 => SyncDirection.Both, _ => SyncDirection.Upload },
 			DeleteExtraneous = _delete.IsChecked == true && _direction.SelectedIndex != 2,
 			CompareSizeOnly = _sizeOnly.IsChecked == true,
 			Recursive = _recursive.IsChecked == true,
