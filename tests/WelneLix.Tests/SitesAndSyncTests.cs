@@ -69,10 +69,8 @@ public class SitesAndSyncTests
         var old = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         void Both(string name, string l, string r, DateTime lt, DateTime rt)
         {
-            File.WriteAllText(Path.Combine(local, name), l);
-            File.WriteAllText(Path.Combine(remote, name), r);
-            File.SetLastWriteTimeUtc(Path.Combine(local, name), lt);
-            File.SetLastWriteTimeUtc(Path.Combine(remote, name), rt);
+            WriteAt(Path.Combine(local, name), l, lt);
+            WriteAt(Path.Combine(remote, name), r, rt);
         }
         Both("same.txt", "x", "x", old, old.AddSeconds(1));
         Both("localnewer.txt", "x", "x", old.AddHours(1), old);

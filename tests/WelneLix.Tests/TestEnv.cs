@@ -36,6 +36,13 @@ public static class TestEnv
         return dir;
     }
 
+    /// <summary>Writes a file and gives it a last-write time.</summary>
+    public static void WriteAt(string path, string text, DateTime utc)
+    {
+        File.WriteAllText(path, text);
+        File.SetLastWriteTimeUtc(path, utc);
+    }
+
     public static ConnectRequest Request(SiteProfile site, string? password = null, string? passphrase = null, KnownHostsStore? known = null) => new()
     {
         Site = site,

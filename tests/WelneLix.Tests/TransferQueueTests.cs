@@ -70,10 +70,8 @@ public class TransferQueueTests
         var old = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         void Pair(string name, string local, string remote, DateTime localTime, DateTime remoteTime)
         {
-            File.WriteAllText(Path.Combine(_local, name), local);
-            File.SetLastWriteTimeUtc(Path.Combine(_local, name), localTime);
-            File.WriteAllText(Path.Combine(_remote, name), remote);
-            File.SetLastWriteTimeUtc(Path.Combine(_remote, name), remoteTime);
+            WriteAt(Path.Combine(_local, name), local, localTime);
+            WriteAt(Path.Combine(_remote, name), remote, remoteTime);
         }
         Pair("skip.txt", "new", "old", DateTime.UtcNow, old);
         Pair("older.txt", "local", "remote", old, DateTime.UtcNow);
