@@ -97,7 +97,10 @@ internal sealed class CliApp
         // probing.
         if (provider.Id == "sftp") req.Site.Auth = AuthMethod.Anonymous;
         var cb = new CliCallbacks(opt, true);
-        var s = provider.CreateSession(req, cb);
+        // A session shows the callbacks only keys it does not trust yet, so it probes with an empty
+        // store; the known_hosts status printed below comes from the real one.
+        var s = provider.CreateSession(new ConnectRequest { Site = req.Site, Password = req.Password,
+            KnownHosts = new KnownHostsStore(Path.Combine(Path.GetTempPath(), $"ftx-probe-{Guid.NewGuid():N}.json")) }, cb);
         try
         {
             var sw = Stopwatch.StartNew();

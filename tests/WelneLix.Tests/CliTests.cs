@@ -129,6 +129,7 @@ public class CliTests(SshServer ssh, FtpServer ftp)
         var again = FtxWith(env, null, "ls", Sftp + "/home");
         Assert.Equal(0, again.Code);
         Assert.DoesNotContain("Trusting", again.Err);
+        Assert.Contains("known_hosts: Match", Ftx("probe", Sftp).Out);
     }
 
     [Fact]
