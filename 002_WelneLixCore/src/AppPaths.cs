@@ -10,7 +10,7 @@ namespace WelneLix.Core;
 public static class AppPaths
 {
     public static string Root =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelneLix");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "WelneLix");
 
     // Folders are created when read, so callers can write into them straight away.
     public static string LogDirectory => Folder("logs");

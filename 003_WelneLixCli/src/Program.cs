@@ -56,6 +56,8 @@ Options:
         // the next line covers this one.
         System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
         System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+        // Makes the code pages a site may name (windows-1252, shift_jis, gb2312) available.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var args = argv.ToList();
         // Help is checked on the raw first argument, before any flags are removed.
         if (args.Count == 0 || args[0] is "-h" or "--help" or "help") { Console.WriteLine(Usage); return 0; }

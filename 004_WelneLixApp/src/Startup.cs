@@ -36,6 +36,8 @@ public partial class App : Application
             a.SetObserved();
         };
 
+        // Makes the code pages a site may name (windows-1252, shift_jis, gb2312) available.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         AppServices.Initialize();
         var window = new MainWindow();
         MainWindow = window;

@@ -20,15 +20,21 @@ public class CliTests(SshServer ssh, FtpServer ftp)
     private static readonly string FtxDll = Path.Combine(RepoRoot, "003_WelneLixCli", "bin",
         new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "ftx.dll");
 
-    private (int Code, string Out, string Err) FtxWith(Dictionary<string, string>? env, string? stdin, params string[] args)
+    private (int Code, string Out, string Err) FtxWith(Dictionary<string, string?>? env, string? stdin, params string[] args) =>
+        FtxIn(null, env, stdin, args);
+
+    /// <summary>Runs ftx from the folder <paramref name="cwd"/>; an env value of null unsets the variable.</summary>
+    private (int Code, string Out, string Err) FtxIn(string? cwd, Dictionary<string, string?>? env, string? stdin, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+        if (cwd != null) psi.WorkingDirectory = cwd;
         psi.ArgumentList.Add(FtxDll);
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["XDG_DATA_HOME"] = _data;
         psi.Environment.Remove("SSH_AUTH_SOCK");
         psi.Environment.Remove("FTX_PASSWORD");
-        foreach (var (k, v) in env ?? new()) psi.Environment[k] = v;
+        foreach (var (k, v) in env ?? new())
+            if (v == null) psi.Environment.Remove(k); else psi.Environment[k] = v;
         using var p = Process.Start(psi)!;
         if (stdin != null) p.StandardInput.WriteLine(stdin);
         p.StandardInput.Close();
@@ -86,14 +92,18 @@ public class CliTests(SshServer ssh, FtpServer ftp)
         Directory.CreateDirectory(Path.Combine(_data, "WelneLix"));
         File.WriteAllText(Path.Combine(_data, "WelneLix", "sites.json"), $$"""
             [{"Name":"Local","Protocol":"file","Host":"{{folder}}","Auth":"Anonymous"},
-             {"Name":"Box","Folder":"Work","Protocol":"sftp","Host":"127.0.0.1","Port":{{ssh.Port}},"User":"{{SshServer.User}}","RemoteDirectory":"/home"}]
+             {"Name":"Box","Folder":"Work","Protocol":"sftp","Host":"127.0.0.1","Port":{{ssh.Port}},"User":"{{SshServer.User}}","RemoteDirectory":"/home","Encoding":"windows-1252"},
+             {"Name":"Files","Protocol":"ftp","Host":"127.0.0.1","Port":{{ftp.Port}},"User":"{{FtpServer.User}}","Encoding":"windows-1252"}]
             """);
+        File.WriteAllText(Path.Combine(ftp.Root, "site-listed.txt"), "x");
 
         var sites = Ftx("sites").Out;
         Assert.Contains("Work/Box", sites);
         Assert.Contains($"sftp://{SshServer.User}@127.0.0.1:{ssh.Port}", sites);
         Assert.Contains("x.txt", Ftx("ls", "site:Local/").Out);
+        // A code-page encoding (windows-1252) connects on both protocols.
         Assert.Contains(SshServer.User + "/", SshFtx("ls", "site:Box").Out);
+        Assert.Contains("site-listed.txt", FtpFtx("ls", "site:Files/").Out);
     }
 
     [Fact]
@@ -116,7 +126,7 @@ public class CliTests(SshServer ssh, FtpServer ftp)
     [Fact]
     public void HostKeysMustBeTrustedFirst()
     {
-        var env = new Dictionary<string, string> { ["FTX_PASSWORD"] = SshServer.Password };
+        var env = new Dictionary<string, string?> { ["FTX_PASSWORD"] = SshServer.Password };
         var unknown = FtxWith(env, null, "ls", Sftp + "/home");
         Assert.Equal(1, unknown.Code);
         Assert.Contains("Re-run with --accept-new or --fingerprint", unknown.Err);
@@ -130,6 +140,17 @@ public class CliTests(SshServer ssh, FtpServer ftp)
         Assert.Equal(0, again.Code);
         Assert.DoesNotContain("Trusting", again.Err);
         Assert.Contains("known_hosts: Match", Ftx("probe", Sftp).Out);
+
+        // A new account: no ~/.local yet and no XDG_DATA_HOME. The data folder is made under
+        // HOME, so a key trusted from one folder is known from another.
+        var home = TempDir("new-home");
+        var (first, second) = (TempDir("cwd-1"), TempDir("cwd-2"));
+        var fresh = new Dictionary<string, string?> { ["FTX_PASSWORD"] = SshServer.Password, ["HOME"] = home, ["XDG_DATA_HOME"] = null };
+        Assert.Equal(0, FtxIn(first, fresh, null, "ls", "--accept-new", Sftp + "/home").Code);
+        var elsewhere = FtxIn(second, fresh, null, "ls", Sftp + "/home");
+        Assert.Equal(0, elsewhere.Code);
+        Assert.DoesNotContain("Trusting", elsewhere.Err);
+        Assert.False(Directory.Exists(Path.Combine(first, "WelneLix")) || Directory.Exists(Path.Combine(second, "WelneLix")));
     }
 
     [Fact]
