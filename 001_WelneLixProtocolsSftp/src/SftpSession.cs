@@ -215,7 +215,19 @@ public sealed class SftpSession : IRemoteSession
     }
 
     public Task CreateDirectoryAsync(string path, CancellationToken ct) => C.CreateDirectoryAsync(path, ct);
-    public Task DeleteFileAsync(string path, CancellationToken ct) => C.DeleteFileAsync(path, ct);
+    public async Task DeleteFileAsync(string path, CancellationToken ct)
+    {
+        // SSH.NET resolves a path before removing it, which follows a link to its target (and finds
+        // nothing behind a dangling one). Where the resolved path differs, the entry is taken from
+        // its parent's listing, whose path is the link itself, and removed by that path.
+        ISftpFile? file = null;
+        try { file = await C.GetAsync(path, ct).ConfigureAwait(false); }
+        catch (SftpPathNotFoundException) { }
+        if (file?.FullName != path)
+            await foreach (var f in C.ListDirectoryAsync(RemotePath.Parent(path), ct).ConfigureAwait(false))
+                if (f.Name == RemotePath.GetName(path)) { file = f; break; }
+        await (file?.DeleteAsync(ct) ?? C.DeleteFileAsync(path, ct)).ConfigureAwait(false);
+    }
     public Task DeleteDirectoryAsync(string path, CancellationToken ct) => C.DeleteDirectoryAsync(path, ct);
     public Task RenameAsync(string from, string to, CancellationToken ct) => C.RenameFileAsync(from, to, ct);
     public Task SetPermissionsAsync(string path, int mode, CancellationToken ct)

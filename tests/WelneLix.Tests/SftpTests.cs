@@ -137,8 +137,6 @@ public class SftpTests(SshServer server)
 
         await s.RenameAsync(home + "/a/f.txt", home + "/a/g.txt", default);
         Assert.True(File.Exists(home + "/a/g.txt"));
-        // SSH.NET resolves a path before removing it, so a link is removed on disk, not through the session.
-        File.Delete(home + "/a/link");
         await s.CreateDirectoryAsync(home + "/a/empty", default);
         await s.DeleteDirectoryAsync(home + "/a/empty", default);
         Assert.False(Directory.Exists(home + "/a/empty"));
@@ -149,6 +147,27 @@ public class SftpTests(SshServer server)
 
         await RemoteOps.DeleteRecursiveAsync(s, home + "/a", default);
         Assert.False(Directory.Exists(home + "/a"));
+    }
+
+    [Fact]
+    public async Task DeletingALinkKeepsItsTarget()
+    {
+        var home = server.NewHomeFolder();
+        await using var s = await Connect(server.Site(), new TestCallbacks(), SshServer.Password);
+        await s.CreateDirectoryAsync(home + "/outside", default);
+        await s.CreateDirectoryAsync(home + "/tree", default);
+        Directory.CreateDirectory(home + "/outside/dir");
+        File.WriteAllText(home + "/outside/file.txt", "kept");
+        File.WriteAllText(home + "/outside/dir/inner.txt", "kept too");
+        File.CreateSymbolicLink(home + "/link.txt", home + "/outside/file.txt");
+        File.CreateSymbolicLink(home + "/tree/file-link", home + "/outside/file.txt");
+        File.CreateSymbolicLink(home + "/tree/dir-link", home + "/outside/dir");
+
+        await s.DeleteFileAsync(home + "/link.txt", default);
+        await RemoteOps.DeleteRecursiveAsync(s, home + "/tree", default);
+        Assert.Equal(["outside"], Directory.GetFileSystemEntries(home).Select(Path.GetFileName));
+        Assert.Equal("kept", File.ReadAllText(home + "/outside/file.txt"));
+        Assert.Equal("kept too", File.ReadAllText(home + "/outside/dir/inner.txt"));
     }
 
     [Fact]
