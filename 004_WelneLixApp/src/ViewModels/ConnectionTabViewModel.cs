@@ -360,7 +360,7 @@ public sealed partial class ConnectionTabViewModel : ObservableObject, IAsyncDis
                 Target = Target,
                 LocalPath = es.LocalPath,
                 RemotePath = es.RemotePath,
-                Overwrite = OverwriteAction.OverwriteIfDifferentSize,
+                Overwrite = OverwriteAction.Overwrite,
                 Size = new FileInfo(es.LocalPath).Length,
             });
         });

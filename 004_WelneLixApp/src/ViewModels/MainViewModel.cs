@@ -118,8 +118,10 @@ public sealed partial class MainViewModel : ObservableObject
             }
             // URL credential is used when no password was given in the prompt.
             password = string.IsNullOrEmpty(password) ? urlPassword : password;
-            // A user typed in the quick bar overrides the user in the URL.
+            // A user typed in the quick bar overrides the user in the URL, and logs in with a
+            // password where the URL alone would have been anonymous.
             if (QuickUser.Length > 0) profile.User = QuickUser.Trim();
+            if (QuickUser.Length > 0 && profile.Auth == AuthMethod.Anonymous) profile.Auth = AuthMethod.Password;
         }
         else
         {
@@ -206,6 +208,8 @@ public sealed partial class MainViewModel : ObservableObject
             AppServices.ApplySettings();
             AppServices.Settings.Save();
             Queue.MaxParallel = AppServices.Settings.MaxParallelTransfers;
+            Queue.DownloadLimitKiB = AppServices.Settings.DownloadLimitKiB;
+            Queue.UploadLimitKiB = AppServices.Settings.UploadLimitKiB;
         }
     }
 
