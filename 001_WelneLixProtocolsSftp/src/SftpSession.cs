@@ -183,15 +183,11 @@ public sealed class SftpSession : IRemoteSession
 
     public async Task<RemoteItem?> StatAsync(string path, CancellationToken ct)
     {
+        // A link is described as ListAsync describes it: itself, with its target's folder flag and size.
         try
         {
-            var a = await C.GetAttributesAsync(path, ct).ConfigureAwait(false);
-            return new RemoteItem
-            {
-                Name = RemotePath.GetName(path), FullPath = path,
-                IsDirectory = a.IsDirectory, IsSymlink = a.IsSymbolicLink, Size = a.IsDirectory ? 0 : a.Size,
-                ModifiedUtc = a.LastWriteTimeUtc, Mode = ModeOf(a), Owner = a.UserId.ToString(), Group = a.GroupId.ToString(),
-            };
+            var resolved = await C.GetAsync(path, ct).ConfigureAwait(false);
+            return await ToItemAsync((await EntryAtAsync(path, resolved, ct).ConfigureAwait(false))!, ct).ConfigureAwait(false);
         }
         catch (SftpPathNotFoundException) { return null; }
     }
@@ -217,17 +213,26 @@ public sealed class SftpSession : IRemoteSession
     public Task CreateDirectoryAsync(string path, CancellationToken ct) => C.CreateDirectoryAsync(path, ct);
     public async Task DeleteFileAsync(string path, CancellationToken ct)
     {
-        // SSH.NET resolves a path before removing it, which follows a link to its target (and finds
-        // nothing behind a dangling one). Where the resolved path differs, the entry is taken from
-        // its parent's listing, whose path is the link itself, and removed by that path.
         ISftpFile? file = null;
         try { file = await C.GetAsync(path, ct).ConfigureAwait(false); }
         catch (SftpPathNotFoundException) { }
-        if (file?.FullName != path)
-            await foreach (var f in C.ListDirectoryAsync(RemotePath.Parent(path), ct).ConfigureAwait(false))
-                if (f.Name == RemotePath.GetName(path)) { file = f; break; }
+        file = await EntryAtAsync(path, file, ct).ConfigureAwait(false);
         await (file?.DeleteAsync(ct) ?? C.DeleteFileAsync(path, ct)).ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// The entry at the path itself. SSH.NET resolves a path before it asks, which follows a link to
+    /// its target (and finds nothing behind a dangling one). Where the resolved path differs, the
+    /// entry is taken from its parent's listing, whose path is the link itself.
+    /// </summary>
+    private async Task<ISftpFile?> EntryAtAsync(string path, ISftpFile? resolved, CancellationToken ct)
+    {
+        if (resolved?.FullName == path) return resolved;
+        await foreach (var f in C.ListDirectoryAsync(RemotePath.Parent(path), ct).ConfigureAwait(false))
+            if (f.Name == RemotePath.GetName(path)) return f;
+        return resolved;
+    }
+
     public Task DeleteDirectoryAsync(string path, CancellationToken ct) => C.DeleteDirectoryAsync(path, ct);
     public Task RenameAsync(string from, string to, CancellationToken ct) => C.RenameFileAsync(from, to, ct);
     public Task SetPermissionsAsync(string path, int mode, CancellationToken ct)

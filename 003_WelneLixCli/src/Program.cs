@@ -110,8 +110,8 @@ Options:
                 "rm" => await app.Simple(Arg(args, 0), (s, path, ct) => s.StatAsync(path, ct).ContinueWith(async t =>
                 {
                     // A null stat result is treated as a file. Only a reported directory is
-                    // deleted recursively.
-                    if (t.Result?.IsDirectory == true) await RemoteOps.DeleteRecursiveAsync(s, path, ct);
+                    // deleted recursively; a link to one is deleted as a file, as RemoteOps does.
+                    if (t.Result is { IsDirectory: true, IsSymlink: false }) await RemoteOps.DeleteRecursiveAsync(s, path, ct);
                     else await s.DeleteFileAsync(path, ct);
                 }, ct).Unwrap(), cts.Token),
                 "mkdir" => await app.Simple(Arg(args, 0), RemoteOps.EnsureDirectoryAsync, cts.Token),

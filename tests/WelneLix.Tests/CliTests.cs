@@ -193,9 +193,11 @@ public class CliTests(SshServer ssh, FtpServer ftp)
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead, File.GetUnixFileMode(home + "/x/one.txt"));
 
         var ls = SshFtx("ls", url + "/x").Out.Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        Assert.Matches(@"^drwxr-xr-x +1000 .* tree/$", ls[1].TrimEnd());
+        // The uid and gid the user really has here: useradd takes the next free ones.
+        var id = File.ReadLines("/etc/passwd").Select(l => l.Split(':')).First(f => f[0] == SshServer.User);
+        Assert.Matches($@"^drwxr-xr-x +{id[2]} .* tree/$", ls[1].TrimEnd());
         Assert.Matches(@"^drwxr-xr-x .* y/$", ls[2].TrimEnd());
-        Assert.Matches(@"^-rw-r----- +1000 +1000 +3 \d{4}-\d\d-\d\d \d\d:\d\d one.txt$", ls[3].TrimEnd());
+        Assert.Matches($@"^-rw-r----- +{id[2]} +{id[3]} +3 \d{{4}}-\d\d-\d\d \d\d:\d\d one.txt$", ls[3].TrimEnd());
 
         // A partial local file is resumed: its own first bytes stay.
         File.WriteAllBytes(home + "/x/big.bin", Enumerable.Repeat((byte)7, 50_000).ToArray());
@@ -213,6 +215,24 @@ public class CliTests(SshServer ssh, FtpServer ftp)
         Assert.False(File.Exists(home + "/x/one.txt"));
         Assert.Equal(0, SshFtx("rm", url + "/x").Code);
         Assert.False(Directory.Exists(home + "/x"));
+    }
+
+    [Fact]
+    public void RmOfALinkToAFolderKeepsTheFolder()
+    {
+        var home = ssh.NewHomeFolder();
+        var local = TempDir("cli-link");
+        Directory.CreateDirectory(Path.Combine(local, "outdir", "sub"));
+        File.WriteAllText(Path.Combine(local, "outdir", "a.txt"), "alpha");
+        File.WriteAllText(Path.Combine(local, "outdir", "sub", "b.txt"), "beta");
+        // Uploaded, so the user could delete the folder's files.
+        Assert.Equal(0, SshFtx("put", Path.Combine(local, "outdir"), Sftp + home).Code);
+        File.CreateSymbolicLink(home + "/dirlink", home + "/outdir");
+
+        Assert.Equal(0, SshFtx("rm", Sftp + home + "/dirlink").Code);
+        Assert.Equal(["outdir"], Directory.GetFileSystemEntries(home).Select(Path.GetFileName));
+        Assert.Equal("alpha", File.ReadAllText(home + "/outdir/a.txt"));
+        Assert.Equal("beta", File.ReadAllText(home + "/outdir/sub/b.txt"));
     }
 
     [Fact]
