@@ -156,6 +156,50 @@ public class TransferQueueTests
         Assert.Equal(TransferStatus.Completed, passing.Status);
         Assert.Equal(2, passing.Attempts);
         Assert.Equal("made it", File.ReadAllText(passing.LocalPath));
+
+        // A download under the newer-wins rule that breaks mid-file is continued, not skipped
+        // because its own partial file is newer than the source.
+        var data = Enumerable.Range(0, 100_000).Select(i => (byte)(i % 251)).ToArray();
+        File.WriteAllBytes(Path.Combine(_remote, "broken.bin"), data);
+        int reads = 0;
+        var breaking = new TransferTarget(new FlakyProvider(() => Interlocked.Increment(ref reads) == 1, breakAfter: 60_000),
+            Request(new() { Name = "breaking", Protocol = "file", Host = _remote }), new TestCallbacks(), 1);
+        await using var __ = breaking;
+        q.DownloadLimiter.BytesPerSecond = 100_000;
+        var newer = Item(TransferDirection.Download, "broken.bin", "/broken.bin", breaking, OverwriteAction.OverwriteIfNewer);
+        await RunAsync(q, newer);
+        Assert.Equal(TransferStatus.Completed, newer.Status);
+        Assert.Equal(2, newer.Attempts);
+        Assert.Equal(data, File.ReadAllBytes(newer.LocalPath));
+    }
+
+    [Fact]
+    public async Task APauseOrAShutdownDuringARetryWaitIsNoCancel()
+    {
+        File.WriteAllText(Path.Combine(_remote, "flaky.txt"), "made it");
+        // Every other open fails, so each item's first attempt waits for its retry.
+        int opens = 0;
+        var flaky = new TransferTarget(new FlakyProvider(() => Interlocked.Increment(ref opens) % 2 == 1),
+            Request(new() { Name = "flaky", Protocol = "file", Host = _remote }), new TestCallbacks(), 1);
+        await using var _ = flaky;
+        await using var q = new TransferQueue(1) { RetryDelay = TimeSpan.FromMinutes(1) };
+
+        var paused = Item(TransferDirection.Download, "paused.txt", "/flaky.txt", flaky);
+        q.Enqueue(paused);
+        await WaitUntil(() => paused.Error != null);
+        q.PauseItem(paused);
+        await WaitUntil(() => paused.Status != TransferStatus.Running);
+        Assert.Equal(TransferStatus.Paused, paused.Status);
+        // Retried, it finishes, and no pause is left over for a later cancel.
+        q.Retry(paused);
+        await WaitUntil(() => paused.Status == TransferStatus.Completed);
+        Assert.Equal("made it", File.ReadAllText(paused.LocalPath));
+
+        var waiting = Item(TransferDirection.Download, "waiting.txt", "/flaky.txt", flaky);
+        q.Enqueue(waiting);
+        await WaitUntil(() => waiting.Error != null);
+        await q.DisposeAsync();
+        Assert.Equal(TransferStatus.Queued, waiting.Status);
     }
 
     [Fact]
@@ -165,33 +209,42 @@ public class TransferQueueTests
         Random.Shared.NextBytes(data);
         File.WriteAllBytes(Path.Combine(_remote, "p.bin"), data);
         File.WriteAllBytes(Path.Combine(_remote, "c.bin"), data);
-        await using var target = LocalTarget(_remote);
-        await using var q = new TransferQueue(2);
+        await using var target = LocalTarget(_remote, 3);
+        await using var q = new TransferQueue(3);
         q.DownloadLimiter.BytesPerSecond = 50_000;
         // Ask turns into Resume on a manual retry, so the paused item continues its partial file.
         var paused = Item(TransferDirection.Download, "p.bin", "/p.bin", target, OverwriteAction.Ask);
         var cancelled = Item(TransferDirection.Download, "c.bin", "/c.bin", target, OverwriteAction.Ask);
-        q.EnqueueRange([paused, cancelled]);
-        await WaitUntil(() => paused.Transferred > 0 && cancelled.Transferred > 0);
+        // Under the newer-wins rule the partial file is newer than the source, and is still continued.
+        var newer = Item(TransferDirection.Download, "n.bin", "/p.bin", target, OverwriteAction.OverwriteIfNewer);
+        q.EnqueueRange([paused, cancelled, newer]);
+        await WaitUntil(() => paused.Transferred > 0 && cancelled.Transferred > 0 && newer.Transferred > 0);
 
         q.PauseItem(paused);
+        q.PauseItem(newer);
         q.Cancel(cancelled);
-        await WaitUntil(() => paused.Status == TransferStatus.Paused && cancelled.Status == TransferStatus.Cancelled);
+        await WaitUntil(() => paused.Status == TransferStatus.Paused && newer.Status == TransferStatus.Paused
+                              && cancelled.Status == TransferStatus.Cancelled);
         Assert.Null(paused.Error);
         Assert.Equal(1, cancelled.Attempts);
 
-        // Retry picks the paused item up again and it finishes from its partial file.
+        // Retry picks the paused items up again and they finish from their partial files.
         q.DownloadLimiter.BytesPerSecond = 0;
-        var drained = new TaskCompletionSource();
-        q.Drained += () => drained.TrySetResult();
+        q.Pause();
         q.Retry(paused);
-        await drained.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        q.Retry(newer);
+        await RunAsync(q);
         Assert.Equal(TransferStatus.Completed, paused.Status);
         Assert.Equal(data, File.ReadAllBytes(paused.LocalPath));
+        Assert.Equal(TransferStatus.Completed, newer.Status);
+        Assert.Equal(data, File.ReadAllBytes(newer.LocalPath));
     }
 
-    /// <summary>Local sessions whose OpenReadAsync throws an IOException while fail() says so.</summary>
-    private sealed class FlakyProvider(Func<bool> fail) : IProtocolProvider
+    /// <summary>
+    /// Local sessions whose OpenReadAsync throws an IOException while fail() says so, or, with
+    /// breakAfter, opens a stream that throws one after that many bytes.
+    /// </summary>
+    private sealed class FlakyProvider(Func<bool> fail, long breakAfter = -1) : IProtocolProvider
     {
         private readonly LocalFileProvider _inner = new();
         public string Id => "flaky";
@@ -201,10 +254,10 @@ public class TransferQueueTests
         public IReadOnlyList<AuthMethod> SupportedAuth => _inner.SupportedAuth;
         public IReadOnlyList<ProviderSetting> Settings => [];
         public IRemoteSession CreateSession(ConnectRequest request, ISessionCallbacks callbacks) =>
-            new FlakySession(_inner.CreateSession(request, callbacks), fail);
+            new FlakySession(_inner.CreateSession(request, callbacks), fail, breakAfter);
     }
 
-    private sealed class FlakySession(IRemoteSession s, Func<bool> fail) : IRemoteSession
+    private sealed class FlakySession(IRemoteSession s, Func<bool> fail, long breakAfter) : IRemoteSession
     {
         public string ProtocolId => s.ProtocolId;
         public bool IsConnected => s.IsConnected;
@@ -214,8 +267,10 @@ public class TransferQueueTests
         public Task<string> GetHomeDirectoryAsync(CancellationToken ct) => s.GetHomeDirectoryAsync(ct);
         public Task<IReadOnlyList<RemoteItem>> ListAsync(string path, CancellationToken ct) => s.ListAsync(path, ct);
         public Task<RemoteItem?> StatAsync(string path, CancellationToken ct) => s.StatAsync(path, ct);
-        public Task<Stream> OpenReadAsync(string path, long offset, CancellationToken ct) =>
-            fail() ? throw new IOException("connection reset") : s.OpenReadAsync(path, offset, ct);
+        public async Task<Stream> OpenReadAsync(string path, long offset, CancellationToken ct) =>
+            !fail() ? await s.OpenReadAsync(path, offset, ct)
+            : breakAfter < 0 ? throw new IOException("connection reset")
+            : new BreakingStream(await s.OpenReadAsync(path, offset, ct), breakAfter);
         public Task<Stream> OpenWriteAsync(string path, long offset, CancellationToken ct) => s.OpenWriteAsync(path, offset, ct);
         public Task CreateDirectoryAsync(string path, CancellationToken ct) => s.CreateDirectoryAsync(path, ct);
         public Task DeleteFileAsync(string path, CancellationToken ct) => s.DeleteFileAsync(path, ct);
@@ -224,5 +279,31 @@ public class TransferQueueTests
         public Task SetPermissionsAsync(string path, int mode, CancellationToken ct) => s.SetPermissionsAsync(path, mode, ct);
         public Task SetModifiedTimeAsync(string path, DateTime utc, CancellationToken ct) => s.SetModifiedTimeAsync(path, utc, ct);
         public ValueTask DisposeAsync() => s.DisposeAsync();
+    }
+
+    /// <summary>Reads through to the inner stream, and fails as a dropped connection once `left` bytes are read.</summary>
+    private sealed class BreakingStream(Stream inner, long left) : Stream
+    {
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (left <= 0) throw new IOException("connection reset");
+            int n = inner.Read(buffer, offset, (int)Math.Min(count, left));
+            left -= n;
+            return n;
+        }
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) inner.Dispose();
+            base.Dispose(disposing);
+        }
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }

@@ -13,6 +13,7 @@ public sealed class EditSession : IDisposable
 {
     private readonly FileSystemWatcher _watcher;
     private readonly Timer _debounce;
+    private readonly object _checkGate = new();
     private string _lastHash;
 
     public Guid SiteId { get; }
@@ -50,6 +51,9 @@ public sealed class EditSession : IDisposable
 
     private void Check()
     {
+        // A timer tick that comes while a long hash is still running waits for it, so one save
+        // raises Saved once.
+        lock (_checkGate)
         try
         {
             var hash = Hash(LocalPath);

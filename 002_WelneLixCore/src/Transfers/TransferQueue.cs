@@ -133,8 +133,11 @@ public sealed class TransferQueue : IAsyncDisposable
         item.Error = null;
         // Resetting attempts gives the item the full retry allowance again.
         item.Attempts = 0;
-        // A manual retry continues a partial file instead of prompting for it again.
-        if (item.Overwrite == OverwriteAction.Ask) item.Overwrite = OverwriteAction.Resume;
+        // A manual retry continues a partial file instead of prompting for it again, or starting
+        // it over or skipping it under an overwrite rule.
+        if (item.Overwrite == OverwriteAction.Ask
+            || item.Overwrite is OverwriteAction.Overwrite or OverwriteAction.OverwriteIfNewer && item.Transferred > 0 && item.Transferred < item.Size)
+            item.Overwrite = OverwriteAction.Resume;
         item.Status = TransferStatus.Queued;
         _wake.Release();
     }
@@ -272,13 +275,21 @@ public sealed class TransferQueue : IAsyncDisposable
                     item.BytesPerSecond = 0;
                     break;
                 }
-                // Continue from the partial file on the next attempt.
-                if (item.Overwrite is OverwriteAction.Ask or OverwriteAction.Overwrite && item.Transferred > 0)
+                // Continue from the partial file on the next attempt. Under the newer-wins rule the
+                // partial file is newer than the source, and would otherwise be skipped.
+                if (item.Overwrite is OverwriteAction.Ask or OverwriteAction.Overwrite or OverwriteAction.OverwriteIfNewer && item.Transferred > 0)
                     item.Overwrite = OverwriteAction.Resume;
                 // With the defaults (3 s, MaxRetries 3) the waits after attempts 1, 2 and 3 are 3
-                // s, 6 s and 12 s. Cancelling the item during a wait ends it as Cancelled.
+                // s, 6 s and 12 s. Pausing or cancelling the item during a wait ends it as Paused or
+                // Cancelled, and shutting down puts it back in the queue.
                 try { await Task.Delay(RetryDelay * Math.Pow(2, item.Attempts - 1), item.Cts.Token).ConfigureAwait(false); }
-                catch (OperationCanceledException) { item.Status = TransferStatus.Cancelled; break; }
+                catch (OperationCanceledException)
+                {
+                    item.Status = shutdown.IsCancellationRequested ? TransferStatus.Queued
+                        : item.PauseRequested ? TransferStatus.Paused : TransferStatus.Cancelled;
+                    item.PauseRequested = false;
+                    break;
+                }
             }
         }
     }

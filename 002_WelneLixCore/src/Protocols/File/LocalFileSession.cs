@@ -27,9 +27,10 @@ public sealed class LocalFileSession : IRemoteSession
         var rel = RemotePath.Normalize(path).TrimStart('/');
         var full = Path.GetFullPath(Path.Combine(_root, rel.Replace('/', Path.DirectorySeparatorChar)));
         var rootFull = Path.GetFullPath(_root);
-        // GetFullPath has already resolved any "..", so a result that does not begin with the
-        // root's full path is refused; case is ignored.
-        if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+        if (!Path.EndsInDirectorySeparator(rootFull)) rootFull += Path.DirectorySeparatorChar;
+        // GetFullPath has already resolved any "..", so a result that is not the root or below it
+        // (the root's full path and a separator) is refused; case is ignored.
+        if (!(full + Path.DirectorySeparatorChar).StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
             throw new UnauthorizedAccessException("Path escapes root");
         return full;
     }
