@@ -92,7 +92,8 @@ public sealed class AgentClient : IDisposable
             return p;
         }
         var sock = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-        sock.Connect(new UnixDomainSocketEndPoint(path));
+        try { sock.Connect(new UnixDomainSocketEndPoint(path)); }
+        catch { sock.Dispose(); throw; }
         // With ownsSocket, disposing the stream also closes the socket.
         return new NetworkStream(sock, ownsSocket: true);
     }

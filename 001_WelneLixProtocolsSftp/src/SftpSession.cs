@@ -84,8 +84,8 @@ public sealed class SftpSession : IRemoteSession
             case AuthMethod.Password:
             case AuthMethod.AskPassword: AddPassword(); break;
             case AuthMethod.KeyFile: AddKey(); break;
-            // The key is added first, so it is offered before the password.
-            case AuthMethod.KeyFileAndPassword: AddKey(); AddPassword(); break;
+            // The key, when one is set, is added first, so it is offered before the password.
+            case AuthMethod.KeyFileAndPassword: if (!string.IsNullOrWhiteSpace(site.KeyFile)) AddKey(); AddPassword(); break;
             case AuthMethod.Agent: {
                 // The agent is kept in a field so DisposeAsync can release it.
                 _agent = AgentClient.TryOpen(out var why) ?? throw new SshAuthenticationException("No SSH agent found: " + why);

@@ -38,6 +38,8 @@ public class SftpTests(SshServer server)
         await using (await Connect(server.Site(AuthMethod.KeyFile, server.PlainKey), new TestCallbacks())) { }
         await using (await Connect(server.Site(AuthMethod.KeyFile, server.EncryptedKey), new TestCallbacks(), passphrase: SshServer.Passphrase)) { }
         await using (await Connect(server.Site(AuthMethod.KeyFileAndPassword, server.PlainKey), new TestCallbacks(), SshServer.Password)) { }
+        // With no key file set, key and password logs in with the password.
+        await using (await Connect(server.Site(AuthMethod.KeyFileAndPassword), new TestCallbacks(), SshServer.Password)) { }
 
         var wrong = new TestCallbacks();
         await Assert.ThrowsAsync<SshAuthenticationException>(() =>
