@@ -71,8 +71,9 @@ public sealed partial class ConnectionTabViewModel : ObservableObject, IAsyncDis
             var cb = new UiCallbacks(Site.Name);
             var s = _provider.CreateSession(_request, cb);
             // The session is stored only after ConnectAsync succeeds, so a failed connect leaves
-            // _session null.
-            await Task.Run(() => s.ConnectAsync(_cts.Token));
+            // _session null; the failed session is disposed.
+            try { await Task.Run(() => s.ConnectAsync(_cts.Token)); }
+            catch { await s.DisposeAsync(); throw; }
             _session = s;
             IsConnected = true;
             State = $"Connected - {_provider.DisplayName}";
@@ -272,14 +273,15 @@ public sealed partial class ConnectionTabViewModel : ObservableObject, IAsyncDis
             {
                 if (r.Recursive && e.IsDirectory)
                 {
-                    // Directories get x wherever r is set, so they stay enterable.
+                    // Directories get x wherever r is set, so they stay enterable, the selected one
+                    // too.
                     var dirMode = r.Mode | ((r.Mode & 0b100_100_100) >> 2);
                     await RemoteOps.ChmodRecursiveAsync(s, e.FullPath, r.Mode, dirMode,
                         r.ApplyToFiles, r.ApplyToDirs, ct);
+                    await s.SetPermissionsAsync(e.FullPath, dirMode, ct);
                 }
-                // Runs for every entry, recursive or not, and sets the selected entry itself to
-                // r.Mode.
-                await s.SetPermissionsAsync(e.FullPath, r.Mode, ct);
+                // Otherwise the selected entry itself is set to r.Mode.
+                else await s.SetPermissionsAsync(e.FullPath, r.Mode, ct);
             });
             Logging.Log.Info(Site.Name, $"chmod {UnixMode.ToOctal(r.Mode)} {e.FullPath}{(r.Recursive ? " (recursive)" : "")}");
         }

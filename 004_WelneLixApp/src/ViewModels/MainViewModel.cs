@@ -300,15 +300,15 @@ public sealed partial class MainViewModel : ObservableObject
             var file = await UpdateChecker.DownloadAsync(info.Build, new Progress<double>(pc =>
                 Queue.Summary = $"Downloading update {pc:0}%"));
             Log.Info("update", $"Verified {file}; starting installer.");
-            // Services shut down before the installer is launched. The application itself exits
-            // only after the launch.
-            AppServices.Shutdown();
+            // Services shut down and the application exits only after the launch, so a launch that
+            // fails or is refused leaves the app running with its services.
             Process.Start(new ProcessStartInfo(file)
             {
                 UseShellExecute = true,
                 ArgumentList = { "/SILENT", "/SUPPRESSMSGBOXES", "/NORESTART",
                                  "/CLOSEAPPLICATIONS", "/RESTARTAPPLICATIONS" },
             });
+            AppServices.Shutdown();
             Application.Current.Shutdown();
         }
         catch (Exception ex)
@@ -361,9 +361,11 @@ public sealed partial class MainViewModel : ObservableObject
             if (tab == null)
             {
                 await OpenSiteAsync(site);
-                // OpenSiteAsync appends its tab before connecting, so the last tab is the one it
-                // opened.
-                tab = Tabs.Last();
+                // OpenSiteAsync appends its tab before connecting, so the last tab of this site is
+                // the one it opened, whatever other tabs were opened or closed meanwhile. Closed
+                // itself, it takes its transfers with it, as closing a tab does.
+                tab = Tabs.LastOrDefault(t => t.Site.Id == site.Id);
+                if (tab == null) continue;
             }
             AppServices.Queue.EnqueueRange(grp.Select(s => new TransferItem
             {

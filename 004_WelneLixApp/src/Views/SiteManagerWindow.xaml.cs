@@ -297,7 +297,7 @@ public partial class SiteManagerWindow : Window
         AppServices.Sites.Delete(s.Id);
         Reload();
         // After a delete, the editor never keeps showing the removed profile.
-        if (_sites.Count > 0) SiteList.SelectedIndex = 0; else New_Click(sender, e);
+        if (SiteList.Items.Count > 0) SiteList.SelectedIndex = 0; else New_Click(sender, e);
     }
 
     private void Export_Click(object sender, RoutedEventArgs e)

@@ -119,8 +119,10 @@ namespace WelneLix.App.Views
 
 		private async Task CompareAsync()
 		{
-			// Each comparison gets its own source, so Stop cancels only the scan in progress.
-			_cts = new();
+			// Each comparison gets its own source, so Stop cancels only the scan in progress, and a
+			// new comparison stops the one still scanning.
+			_cts?.Cancel();
+			var cts = _cts = new();
 			_rows.Clear();
 			// Disabled while scanning, so the previous comparison's _diff cannot be queued before
 			// the new one arrives.
@@ -135,7 +137,7 @@ namespace WelneLix.App.Views
 				var local = _tab.Local.CurrentPath;
 				var remote = _tab.Remote.CurrentPath;
 				_diff = await _tab.UseSessionAsync((s, ct) => FolderComparer.CompareAsync(local, s, remote, opt, progress,
-					CancellationTokenSource.CreateLinkedTokenSource(ct, _cts.Token).Token));
+					CancellationTokenSource.CreateLinkedTokenSource(ct, cts.Token).Token));
 				// Identical entries stay in _diff for the totals but are not listed.
 				foreach (var d in _diff.Where(d => d.Kind != DiffKind.Same))
 					_rows.Add(new SyncRow(true, d));
