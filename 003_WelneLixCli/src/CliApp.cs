@@ -81,7 +81,8 @@ internal sealed class CliApp
     {
         var (provider, req, path) = Resolve(url);
         var s = provider.CreateSession(req, new CliCallbacks(opt, false));
-        await s.ConnectAsync(ct);
+        try { await s.ConnectAsync(ct); }
+        catch { await s.DisposeAsync(); throw; }
         // An empty path means the server's home directory, which is only known after connecting.
         if (string.IsNullOrEmpty(path)) path = await s.GetHomeDirectoryAsync(ct);
         return (s, path, req, provider);
@@ -330,7 +331,7 @@ internal sealed class CliApp
                 new()
                 {
                     Direction = TransferDirection.Upload, Target = t, LocalPath = src, RemotePath = remoteFile,
-                    Overwrite = OverwriteAction.Overwrite,
+                    Overwrite = OverwriteAction.Resume,
                 },
             ],
             ct);
@@ -353,7 +354,7 @@ internal sealed class CliApp
         await File.WriteAllBytesAsync(back, payload.AsMemory(0, 1000).ToArray(), ct);
         var downResult = await RunQueue(req, provider, t =>
             [
-                new() { Direction = TransferDirection.Download, Target = t, LocalPath = back, RemotePath = remoteFile, Overwrite = OverwriteAction.Overwrite },
+                new() { Direction = TransferDirection.Download, Target = t, LocalPath = back, RemotePath = remoteFile, Overwrite = OverwriteAction.Resume },
             ],
             ct);
         var fetched = await File.ReadAllBytesAsync(back, ct);

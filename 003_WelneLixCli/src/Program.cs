@@ -92,6 +92,7 @@ Options:
         foreach (var failure in plugins.Failed)
             Console.Error.WriteLine($"plugin {failure.Path}: {failure.Error}");
 
+        if (args.Count == 0) return Fail("Missing command. Run ftx --help.");
         var cmd = args[0]; args.RemoveAt(0);
         var app = new CliApp(registry, opts);
         using var cts = new CancellationTokenSource();
