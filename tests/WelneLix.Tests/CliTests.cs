@@ -17,7 +17,7 @@ public class CliTests(SshServer ssh, FtpServer ftp)
     private string Sftp => $"sftp://{SshServer.User}@127.0.0.1:{ssh.Port}";
     private string Ftp(string protocol = "ftp") => $"{protocol}://{FtpServer.User}@127.0.0.1:{(protocol == "ftps" ? ftp.ImplicitPort : ftp.Port)}";
 
-    private static readonly string FtxDll = Path.Combine(RepoRoot, "003_WelneLixCli", "bin",
+    private static readonly string FtxDll = Path.Combine(RepoRoot, "WelneLix.Cli", "bin",
         new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "ftx.dll");
 
     private (int Code, string Out, string Err) FtxWith(Dictionary<string, string?>? env, string? stdin, params string[] args) =>
