@@ -146,7 +146,7 @@ public sealed class SftpSession : IRemoteSession
 
     private async Task<RemoteItem> ToItemAsync(ISftpFile f, CancellationToken ct)
     {
-        var isDir = f.IsDirectory; long size = f.Length; string? target = null;
+        var isDir = f.IsDirectory; long size = f.Length;
         if (f.IsSymbolicLink)
         {
             // Links are re-read by full path for their directory flag and size. If that fails, the
@@ -160,7 +160,6 @@ public sealed class SftpSession : IRemoteSession
             FullPath = f.FullName,
             IsDirectory = isDir,
             IsSymlink = f.IsSymbolicLink,
-            LinkTarget = target,
             Size = isDir ? 0 : size,
             ModifiedUtc = f.LastWriteTimeUtc,
             Mode = ModeOf(f.Attributes),

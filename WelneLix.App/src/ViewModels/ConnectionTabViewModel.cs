@@ -192,7 +192,7 @@ public sealed partial class ConnectionTabViewModel : ObservableObject, IAsyncDis
     {
         localDir ??= Local.CurrentPath;
         // A virtual folder such as "This PC" cannot be a transfer destination.
-        if (localDir == "This PC" || !Directory.Exists(localDir))
+        if (localDir == LocalBrowserViewModel.ThisPc || !Directory.Exists(localDir))
         {
             MessageBox.Show("Open a local folder first.");
             return;

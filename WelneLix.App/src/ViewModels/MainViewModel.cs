@@ -44,7 +44,6 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Log arrives on background threads; funnel to the UI thread in small
         // batches so a transfer storm can't flood the dispatcher.
-        var d = Application.Current.Dispatcher;
         var pending = new List<LogEntry>();
         Log.Written += e =>
         {
@@ -74,7 +73,7 @@ public sealed partial class MainViewModel : ObservableObject
                 // view.
                 foreach (var e in mine) LogLines.Add(e);
                 while (LogLines.Count > MaxLogLines) LogLines.RemoveAt(0);
-            }, d);
+            }, Application.Current.Dispatcher);
         timer.Start();
 
         // Every open tab is notified of each finished item, not only the tab that queued it.
@@ -237,7 +236,7 @@ public sealed partial class MainViewModel : ObservableObject
             MessageBox.Show("Connect to a server first.");
             return;
         }
-        if (tab.Local.CurrentPath == "This PC")
+        if (tab.Local.CurrentPath == LocalBrowserViewModel.ThisPc)
         {
             MessageBox.Show("Open a local folder first.");
             return;

@@ -392,8 +392,7 @@ public sealed class TransferQueue : IAsyncDisposable
             if (item.Direction == TransferDirection.Download) await DownloadAsync(item, s, ct).ConfigureAwait(false);
             else await UploadAsync(item, s, ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException) { lease.Broken = true; throw; }
-        catch (OperationCanceledException) { lease.Broken = true; throw; }
+        catch { lease.Broken = true; throw; }
     }
 
     private async Task DownloadAsync(TransferItem item, IRemoteSession s, CancellationToken ct)

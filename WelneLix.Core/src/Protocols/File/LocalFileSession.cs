@@ -53,12 +53,9 @@ public sealed class LocalFileSession : IRemoteSession
     public Task<IReadOnlyList<RemoteItem>> ListAsync(string path, CancellationToken ct)
     {
         var dir = new DirectoryInfo(Map(path));
-        var items = dir.EnumerateFileSystemInfos().Select(e =>
-        {
-            // FullPath is built from the requested remote path, never from the local one.
-            var item = ToItem(e, RemotePath.Combine(RemotePath.Normalize(path), e.Name));
-            return item;
-        }).ToList();
+        // FullPath is built from the requested remote path, never from the local one.
+        var items = dir.EnumerateFileSystemInfos()
+            .Select(e => ToItem(e, RemotePath.Combine(RemotePath.Normalize(path), e.Name))).ToList();
         return Task.FromResult<IReadOnlyList<RemoteItem>>(items);
     }
 
